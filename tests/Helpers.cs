@@ -81,7 +81,9 @@ namespace SSLClientService.Tests
             Directory.CreateDirectory(dir);
             OpenSsl(dir, "req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -subj /CN=localhost -days 30");
             OpenSsl(dir, "pkcs12 -export -out c.pfx -inkey k.pem -in c.pem -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
-            return new X509Certificate2(Path.Combine(dir, "c.pfx"), "");
+            X509Certificate2 made = new X509Certificate2(Path.Combine(dir, "c.pfx"), "");
+            Directory.Delete(dir, true);
+            return made;
         }
 
         static void OpenSsl(string dir, string arguments)
