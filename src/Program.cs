@@ -168,7 +168,7 @@ namespace SSLClientService
                     portStr = "5024";   // default port
 
                 traceSource.TraceEvent(TraceEventType.Information, (int)LogEvent.EVT_STARTING_HANDLERS, "Starting VS1 traffic handler on port " + portStr);
-                VS1Handler = new TCPHandler<RawTCPProtocolHandler>(traceSource, Convert.ToUInt16(portStr), serverStr, Convert.ToUInt16(tn3270PortStr), clientID, false);
+                VS1Handler = new TCPHandler<RawTCPProtocolHandler>(traceSource, Convert.ToUInt16(portStr), serverStr, Convert.ToUInt16(portStr), clientID, false);
 
                 // 3.5 GVM (TCP raw traffic)
                 serverStr = ConfigurationManager.AppSettings["GVM Server"];
@@ -180,7 +180,7 @@ namespace SSLClientService
                     portStr = "5025";   // default port
 
                 traceSource.TraceEvent(TraceEventType.Information, (int)LogEvent.EVT_STARTING_HANDLERS, "Starting GVM traffic handler on port " + portStr);
-                GVMHandler = new TCPHandler<RawTCPProtocolHandler>(traceSource, Convert.ToUInt16(portStr), serverStr, Convert.ToUInt16(tn3270PortStr), clientID, false);
+                GVMHandler = new TCPHandler<RawTCPProtocolHandler>(traceSource, Convert.ToUInt16(portStr), serverStr, Convert.ToUInt16(portStr), clientID, false);
 
                 // 3.6 PM Browser Access Protocol (TCP http)
                 serverStr = ConfigurationManager.AppSettings["PM Browser Server"];

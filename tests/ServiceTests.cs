@@ -72,12 +72,20 @@ namespace SSLClientService.Tests
         [Fact]
         public void WakeupReachesGvmServerAfterClientID()
         {
-            // The GVM handler reaches the GVM server on the TN3270 port.
-            using (TlsServer gvm = new TlsServer(15023))
+            using (TlsServer gvm = new TlsServer(15025))
             {
                 Utilities.GeneratePrinterWakeup("FAB111");
                 Assert.Equal("DESK42", gvm.NextLine());
                 Assert.Equal("FAB111", gvm.NextLine());
+            }
+        }
+
+        [Fact]
+        public void Vs1ReachesItsServerOnTheVs1Port()
+        {
+            using (TlsServer server = new TlsServer(15024))
+            {
+                Assert.Equal(new[] { "DESK42", "hello" }, LocalClient.Exchange(15024, "hello", 2));
             }
         }
 
