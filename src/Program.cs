@@ -234,7 +234,7 @@ namespace SSLClientService
                     ukRailHandlers[16] = CreateTrafficHandler("eAgent1", 30026, "203.0.113.159", 80, clientID);
                 }
                 // 3.8 create generic sslclient tcp connection handlers if defined in config file.
-                Hashtable settings = ConfigurationManager.GetSection("CustomTCPConnectionSettings") as Hashtable;
+                Hashtable settings = ConfigurationManager.GetSection("CustomTCPConnectionSettings") as Hashtable ?? new Hashtable();
                 // The array is sized to every entry, but count advances only on success. For
                 // example, three entries with one bad one fill slots 0 and 1 and leave slot 2
                 // null. Hashtable enumeration does not follow file order.

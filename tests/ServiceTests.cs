@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using GalileoSSLClientLibrary;
 using Xunit;
 
@@ -67,6 +68,25 @@ namespace SSLClientService.Tests
             running.Service.RunOnStop();
             Assert.Contains(RunningService.ReadLog(), line => line.Contains("stopped OK"));
             Assert.Null(BootpTests.Ask(15067, request, 1000));
+        }
+
+        [Fact]
+        public void StartsOkWithNoCustomSection()
+        {
+            // The tests' settings on other ports, with no CustomTCPConnectionSettings, in another domain.
+            string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            config = Regex.Replace(config, "<(configSections|CustomTCPConnectionSettings)>.*?</\\1>", "", RegexOptions.Singleline);
+            string path = Path.Combine(RunningService.Folder, "NoSection.config");
+            File.Delete("NoSection.log");
+            File.WriteAllText(path, config.Replace("15", "16").Replace("SSLClientService.log", "NoSection.log"));
+            AppDomain.CreateDomain("NoSection", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = path }).DoCallBack(StartService);
+            using (StreamReader log = new StreamReader(new FileStream("NoSection.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Assert.Contains("started OK", log.ReadToEnd());
+        }
+
+        static void StartService()
+        {
+            new TestService().RunOnStart();
         }
 
         [Fact]
