@@ -329,9 +329,21 @@ namespace SSLClientService
 
             try
             {
+                timerWakeupSender.Stop();
+                fileSystemWatcher.EnableRaisingEvents = false;
+
                 if (ipcHandlerA != null) ipcHandlerA.Close();
+                foreach (TCPHandler<IPCProtocolHandler> ipcHandler in ipcHandlers.Values) ipcHandler.Close();
+                // Cleared so that the next start creates them again.
+                ipcHandlers.Clear();
 
                 if (bootpHandler != null) bootpHandler.Close();
+
+                ArrayList rawHandlers = new ArrayList { mqHandler, gidsHandler, tn3270Handler, VS1Handler, GVMHandler, pmBrowserHandler };
+                if (ukRailHandlers != null) rawHandlers.AddRange(ukRailHandlers);
+                if (genericHandlers != null) rawHandlers.AddRange(genericHandlers);
+                foreach (TCPHandler<RawTCPProtocolHandler> handler in rawHandlers)
+                    if (handler != null) handler.Close();
 
                 // In .NET 3.5 the trace listeners are flushed and closed naturally when the program ends
                 // This doesn't happen in .NET 2.0 (We use W2K3 w/ .NET 2.0 on the server side) so 

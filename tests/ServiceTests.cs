@@ -68,6 +68,8 @@ namespace SSLClientService.Tests
             running.Service.RunOnStop();
             Assert.Contains(RunningService.ReadLog(), line => line.Contains("stopped OK"));
             Assert.Null(BootpTests.Ask(15067, request, 1000));
+            // The other tests use the running service.
+            running.Service.RunOnStart();
         }
 
         [Fact]
