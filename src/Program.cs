@@ -393,10 +393,10 @@ namespace SSLClientService
                                 // port that failed is tried again on the next refresh.
                                 ipcHandlers.Add(listenPort, newIpcHandler);
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
-                                // Problem starting IPC handler. 
-                                // Port already in use. Just swallow it, until we can figure out a better way of doing it..
+                                // Problem starting IPC handler, such as the port already in use.
+                                traceSource.TraceEvent(TraceEventType.Error, (int)LogEvent.EVT_GENERAL_ERROR, "Exception starting IPC traffic handler on port " + listenPort + " - " + ex.Message);
                             }
                         }
 
