@@ -37,9 +37,9 @@ namespace SSLClientService.Tests
             Service.RunOnStart();
         }
 
-        public static string[] ReadLog()
+        public static string[] ReadLog(string name = "SSLClientService.log")
         {
-            using (StreamReader log = new StreamReader(new FileStream("SSLClientService.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            using (StreamReader log = new StreamReader(new FileStream(name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 return log.ReadToEnd().Split('\n');
         }
     }
@@ -82,8 +82,7 @@ namespace SSLClientService.Tests
             File.Delete("NoSection.log");
             File.WriteAllText(path, config.Replace("15", "16").Replace("SSLClientService.log", "NoSection.log"));
             AppDomain.CreateDomain("NoSection", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = path }).DoCallBack(StartService);
-            using (StreamReader log = new StreamReader(new FileStream("NoSection.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                Assert.Contains("started OK", log.ReadToEnd());
+            Assert.Contains(RunningService.ReadLog("NoSection.log"), line => line.Contains("started OK"));
         }
 
         static void StartService()
