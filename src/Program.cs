@@ -187,18 +187,18 @@ namespace SSLClientService
                 if (serverStr == null || serverStr.Length == 0)
                     serverStr = "203.0.113.39";   // fall back, default PM printman server
 
-                String startServerPortStr = ConfigurationManager.AppSettings["PM Browser Server Port"];
-                if (startServerPortStr == null || startServerPortStr.Length == 0)
-                    startServerPortStr = "80";
+                String serverPortStr = ConfigurationManager.AppSettings["PM Browser Server Port"];
+                if (serverPortStr == null || serverPortStr.Length == 0)
+                    serverPortStr = "80";
 
-                String startListenPortStr = ConfigurationManager.AppSettings["PM Browser Listen Port"];
-                if (startListenPortStr == null || startListenPortStr.Length == 0)
-                    startListenPortStr = "8765";   // fall back, default port
+                String listenPortStr = ConfigurationManager.AppSettings["PM Browser Listen Port"];
+                if (listenPortStr == null || listenPortStr.Length == 0)
+                    listenPortStr = "8765";   // fall back, default port
 
-                traceSource.TraceEvent(TraceEventType.Information, (int)LogEvent.EVT_STARTING_HANDLERS, "Starting PM Browser traffic handler on port " + startListenPortStr);
+                traceSource.TraceEvent(TraceEventType.Information, (int)LogEvent.EVT_STARTING_HANDLERS, "Starting PM Browser traffic handler on port " + listenPortStr);
                 // The browser handler listens on one port and connects to a different server port.
                 // It is the only raw handler here created with true as the last argument.
-                pmBrowserHandler = new TCPHandler<RawTCPProtocolHandler>(traceSource, Convert.ToUInt16(startListenPortStr), serverStr, Convert.ToUInt16(startServerPortStr), clientID, true);
+                pmBrowserHandler = new TCPHandler<RawTCPProtocolHandler>(traceSource, Convert.ToUInt16(listenPortStr), serverStr, Convert.ToUInt16(serverPortStr), clientID, true);
 
                 // 3.7 UK Rail Applications
                 String SupportUKRail = ConfigurationManager.AppSettings["Support UK Rail Applications"];
@@ -241,14 +241,14 @@ namespace SSLClientService
                 genericHandlers = new TCPHandler<RawTCPProtocolHandler>[settings.Count];
                 int count = 0;
                 char[] delims = { ',', ' ' };
-                foreach (DictionaryEntry word in settings)
+                foreach (DictionaryEntry entry in settings)
                 {
                     try
                     {
                         // Splitting on commas and spaces with empty entries removed turns "8080,
                         // host, 80, %CLIENTID%" into four tokens. Fewer than four tokens throws,
                         // and the catch below handles it; extra tokens are ignored.
-                        string[] tokens = ((string)word.Value).Split(delims, StringSplitOptions.RemoveEmptyEntries);
+                        string[] tokens = ((string)entry.Value).Split(delims, StringSplitOptions.RemoveEmptyEntries);
                         // tokens is [0]=listenPort, [1]=ServerIPAddress, [2]=ServerPort, [3]=strClientID
                         // strClientId will be a literal or can use a token such as %CLIENTID% which is resolved during this stage
                         string strClientIDEntry;
@@ -273,22 +273,22 @@ namespace SSLClientService
                     }
                 }
                 // 4. Setup GPM / GVM wakeup sender thread
-                String nextWakeup = ConfigurationManager.AppSettings["GPM Wakeup Interval"];
-                if (nextWakeup != null && nextWakeup.Length > 0)
+                String wakeupInterval = ConfigurationManager.AppSettings["GPM Wakeup Interval"];
+                if (wakeupInterval != null && wakeupInterval.Length > 0)
                 {
                     // "90s" gives 90 × 1000 = 90000 ms, and "5" gives 5 × 60000 = 300000 ms.
                     // Non-numeric text, or a value of zero or less, throws when setting Interval,
                     // so the timer never starts.
-                    if (nextWakeup.ToUpper().EndsWith("S"))
+                    if (wakeupInterval.ToUpper().EndsWith("S"))
                     {
                         // value is in seconds - unused at GDS, but useful for testing
-                        nextWakeup = nextWakeup.TrimEnd(new char[] { 's', 'S' });   // strip the 's' from the trailing end
-                        timerWakeupSender.Interval = Convert.ToInt32(nextWakeup) * 1000; // backwards compatible format
+                        wakeupInterval = wakeupInterval.TrimEnd(new char[] { 's', 'S' });   // strip the 's' from the trailing end
+                        timerWakeupSender.Interval = Convert.ToInt32(wakeupInterval) * 1000; // backwards compatible format
                     }
                     else
                     {
                         // new format where value is in minutes (as per DSG paradigm)
-                        timerWakeupSender.Interval = Convert.ToInt32(nextWakeup) * 60000;
+                        timerWakeupSender.Interval = Convert.ToInt32(wakeupInterval) * 60000;
                     }
                 }
                 else
