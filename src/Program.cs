@@ -366,9 +366,7 @@ namespace SSLClientService
             // We use this as a test as to whether or not an IPC
             // traffic handler already exists for any given port.
 
-            String[] appSettingsKeys = ConfigurationManager.AppSettings.AllKeys;
-
-            foreach (String key in appSettingsKeys)
+            foreach (String key in ConfigurationManager.AppSettings.AllKeys)
             {
                 // Only keys starting with "00" whose value has exactly four comma-separated fields
                 // create an IPC handler. The fourth field is the listen port, so "a,b,c,5100"
@@ -388,10 +386,9 @@ namespace SSLClientService
 
                             try
                             {
-                                TCPHandler<IPCProtocolHandler> newIpcHandler = new TCPHandler<IPCProtocolHandler>(traceSource, Convert.ToUInt16(listenPort), null, 0, null, true);
                                 // The handler is stored only after construction succeeds, so a
                                 // port that failed is tried again on the next refresh.
-                                ipcHandlers.Add(listenPort, newIpcHandler);
+                                ipcHandlers.Add(listenPort, new TCPHandler<IPCProtocolHandler>(traceSource, Convert.ToUInt16(listenPort), null, 0, null, true));
                             }
                             catch (Exception ex)
                             {
