@@ -23,7 +23,7 @@ namespace GalileoSSLClientLibrary
         }
 
         /// <summary>
-        /// The fields of the first "00" entry that match takes, or null.
+        /// The fields of the first "00" entry that match accepts, or null.
         /// </summary>
         internal static String[] FindDevice(Func<String, String[], bool> match)
         {
